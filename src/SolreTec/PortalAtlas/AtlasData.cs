@@ -55,7 +55,7 @@ namespace SolreTec.PortalAtlas {
         }
 
         public static string DefaultName(string biome, int number) =>
-            "Atlas-" + number.ToString("D3", CultureInfo.InvariantCulture);
+            WithBiome("Atlas-" + number.ToString("D3", CultureInfo.InvariantCulture), biome);
         public static string WithBiome(string name, string biome) {
             var suffix = " (" + biome + ")";
             return (name ?? "").EndsWith(suffix, StringComparison.OrdinalIgnoreCase)

@@ -298,6 +298,7 @@ namespace SolreTec.PortalAtlas
             foreach (Renderer renderer in sparks.GetComponentsInChildren<Renderer>(true))
                 foreach (Material material in renderer.sharedMaterials)
                 {
+                    if (!material) continue;
                     Color emission = new(1.5f, 1.5f, 1.5f, 1f);
                     // These materials are the per-copy instances made in CopyWispVisual, so the
                     // source is not tinted.
