@@ -73,16 +73,16 @@ internal static class PortalChart
         centerX = (left + right) / 2f;
         centerZ = (low + high) / 2f;
         // Max with 1 keeps the usable area positive when the margins exceed the screen.
-        float width_px = Math.Max(1f, width - 2f * margin);
-        float height_px = Math.Max(1f, height - 2f * margin);
-        float per_there = right - left;
-        float per_back = high - low;
+        float usableWidth = Math.Max(1f, width - 2f * margin);
+        float usableHeight = Math.Max(1f, height - 2f * margin);
+        float spanX = right - left;
+        float spanZ = high - low;
         // A zero span, from one point or points in a line, cannot set a scale, so that axis allows
         // the maximum. Example: x from −100 to 300 and z from 0 to 200 on 1920×1080 with 216-px
         // margins gives 1488/400 = 3.72 and 648/200 = 3.24; the smaller, 3.24, fits both.
-        float per_sideways = per_there > 0 ? width_px / per_there : MaxScale;
-        float per_up = per_back > 0 ? height_px / per_back : MaxScale;
-        scale = Clamp(Math.Min(per_sideways, per_up));
+        float fitX = spanX > 0 ? usableWidth / spanX : MaxScale;
+        float fitZ = spanZ > 0 ? usableHeight / spanZ : MaxScale;
+        scale = Clamp(Math.Min(fitX, fitZ));
     }
 
     internal static void ToScreen(float x, float z, float scale, float centerX, float centerZ,
@@ -106,14 +106,14 @@ internal static class PortalChart
     internal static void Zoom(float factor, float cursorX, float cursorY,
         float width, float height, ref float scale, ref float centerX, ref float centerZ)
     {
-        ToWorld(cursorX, cursorY, scale, centerX, centerZ, width, height, out float under_there, out float under_back);
+        ToWorld(cursorX, cursorY, scale, centerX, centerZ, width, height, out float underX, out float underZ);
         // The centre is recomputed from the clamped scale, so the point under the cursor stays put
         // even when the clamp cuts the factor. Example: at scale 2, a cursor 100 px right of
         // centre is over a point 50 m right of centre; at 2.4 the centre moves so that point is
         // 41.7 m right of it.
         scale = Clamp(scale * factor);
-        centerX = under_there - (cursorX - width / 2f) / scale;
-        centerZ = under_back + (cursorY - height / 2f) / scale;
+        centerX = underX - (cursorX - width / 2f) / scale;
+        centerZ = underZ + (cursorY - height / 2f) / scale;
     }
 
     // Continues the drag: follows the cursor (down is south).
@@ -131,14 +131,14 @@ internal static class PortalChart
         int best = -1;
         // Starting at radius² means only points within the radius qualify, and <= lets a later
         // point win ties.
-        float best_distance = radius * radius;
+        float bestDistance = radius * radius;
         for (int i = 0; i < screenXs.Count; i++)
         {
-            float gap_x = screenXs[i] - cursorX, gap_y = screenYs[i] - cursorY;
-            float distance = gap_x * gap_x + gap_y * gap_y;
-            if (distance <= best_distance)
+            float gapX = screenXs[i] - cursorX, gapY = screenYs[i] - cursorY;
+            float distance = gapX * gapX + gapY * gapY;
+            if (distance <= bestDistance)
             {
-                best_distance = distance;
+                bestDistance = distance;
                 best = i;
             }
         }
