@@ -42,7 +42,7 @@ namespace PortalAtlas
         /// Each pin's growth factor, from 1 at rest to 1.25 under the pointer.
         /// </summary>
         private static readonly List<float> grow = new List<float>();
-        private static System.Collections.Generic.List<Destination> options;
+        private static List<Destination> options;
         /// <summary>
         /// Index into pins and options of the pin under the pointer, or -1 when there is none.
         /// </summary>
@@ -135,7 +135,7 @@ namespace PortalAtlas
             return true;
         }
 
-        private static void Frame(Minimap map, System.Collections.Generic.List<Destination> list, Vector3 from)
+        private static void Frame(Minimap map, List<Destination> list, Vector3 from)
         {
             Player player = Player.m_localPlayer;
             RectTransform image = map.m_mapImageLarge != null ? map.m_mapImageLarge.transform as RectTransform : null;
@@ -144,39 +144,39 @@ namespace PortalAtlas
                 return;
             }
 
-            // Bounding box of the origin and all destinations: east and west end as the smallest
-            // and largest x, north and south as the smallest and largest z.
-            float east = from.x;
+            // Bounding box of the origin and all destinations: west and east end as the smallest
+            // and largest x, south and north as the smallest and largest z.
             float west = from.x;
-            float north = from.z;
+            float east = from.x;
             float south = from.z;
+            float north = from.z;
             foreach (Destination destination in list)
             {
-                east = Mathf.Min(east, destination.Position.x);
-                west = Mathf.Max(west, destination.Position.x);
-                north = Mathf.Min(north, destination.Position.z);
-                south = Mathf.Max(south, destination.Position.z);
+                west = Mathf.Min(west, destination.Position.x);
+                east = Mathf.Max(east, destination.Position.x);
+                south = Mathf.Min(south, destination.Position.z);
+                north = Mathf.Max(north, destination.Position.z);
             }
 
             float mapSize = map.m_textureSize * map.m_pixelSize;
             // Width over height of the large map image; a zero height counts as 1.
-            float viewport = image.rect.height > 0f ? image.rect.width / image.rect.height : 1f;
-            if (mapSize <= 0f || viewport <= 0f)
+            float aspect = image.rect.height > 0f ? image.rect.width / image.rect.height : 1f;
+            if (mapSize <= 0f || aspect <= 0f)
             {
                 return;
             }
 
             // The box's height measured against the map size and its width against the map size
-            // times the viewport, whichever is larger, times 1.6. For example, with a 20000 map, a
-            // 4000-tall and 2000-wide box and a viewport of 1.6: max(0.2, 0.0625) × 1.6 = 0.32.
-            float span = Mathf.Max((south - north) / mapSize, (west - east) / (mapSize * viewport)) * 1.6f;
+            // times the aspect, whichever is larger, times 1.6. For example, with a 20000 map, a
+            // 4000-tall and 2000-wide box and an aspect of 1.6: max(0.2, 0.0625) × 1.6 = 0.32.
+            float span = Mathf.Max((north - south) / mapSize, (east - west) / (mapSize * aspect)) * 1.6f;
             // Never below 1000 / mapSize (0.05 for a 20000 map), so portals close together do not
             // set an extreme zoom.
             map.LargeZoom = Mathf.Max(span, 1000f / mapSize);
 
             // The map offset is relative to the player, so the box centre is taken minus the
             // player's position, with height ignored.
-            Vector3 center = new Vector3((east + west) / 2f, 0f, (north + south) / 2f) - player.transform.position;
+            Vector3 center = new Vector3((west + east) / 2f, 0f, (south + north) / 2f) - player.transform.position;
             center.y = 0f;
             offset.SetValue(map, center);
         }
@@ -222,7 +222,7 @@ namespace PortalAtlas
         {
             // Saved before IsOpen is cleared, because the restore below must happen only after a
             // real open.
-            bool returnTheMap = IsOpen;
+            bool wasOpen = IsOpen;
             IsOpen = false;
             options = null;
             hover = -1;
@@ -249,7 +249,7 @@ namespace PortalAtlas
                 }
 
                 // Only a picker that was open has changed the map.
-                if (returnTheMap)
+                if (wasOpen)
                 {
                     map.LargeZoom = zoomBefore;
                     if (namesZoom != null)
@@ -263,14 +263,14 @@ namespace PortalAtlas
                     {
                         // Every pin on the map is switched back on, which undoes what
                         // OnlyPortalsPatch switched off.
-                        foreach (Minimap.PinData back in standing)
+                        foreach (Minimap.PinData pin in standing)
                         {
-                            if (back.m_uiElement != null)
+                            if (pin.m_uiElement != null)
                             {
-                                back.m_uiElement.gameObject.SetActive(true);
+                                pin.m_uiElement.gameObject.SetActive(true);
                             }
 
-                            TMP_Text text = back.m_NamePinData != null ? back.m_NamePinData.PinNameText : null;
+                            TMP_Text text = pin.m_NamePinData != null ? pin.m_NamePinData.PinNameText : null;
                             if (text != null)
                             {
                                 text.enabled = true;
