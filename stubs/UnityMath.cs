@@ -186,6 +186,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float Rad2Deg = (float)(180.0 / Math.PI);
+
         public static float Min(float a, float b) => Math.Min(a, b);
 
         public static float Max(float a, float b) => Math.Max(a, b);

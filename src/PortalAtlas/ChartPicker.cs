@@ -158,11 +158,10 @@ internal static class ChartPicker
         {
             List<float> xs = new List<float> { here.x };
             List<float> zs = new List<float> { here.z };
-            foreach (Destination d in options)
+            foreach (Destination destination in options)
             {
-                Destination dest = d;
-                xs.Add(dest.Position.x);
-                zs.Add(dest.Position.z);
+                xs.Add(destination.Position.x);
+                zs.Add(destination.Position.z);
             }
             PortalChart.Fit(xs, zs, width, height, Mathf.Min(width, height) * 0.2f,
                 out scale, out centerX, out centerZ);
@@ -174,10 +173,9 @@ internal static class ChartPicker
         screenYs.Clear();
         // Positions are recomputed on every event, not only on Repaint, so input events hit-test
         // against the current view.
-        foreach (Destination d in options)
+        foreach (Destination destination in options)
         {
-            Destination dest = d;
-            PortalChart.ToScreen(dest.Position.x, dest.Position.z, scale,
+            PortalChart.ToScreen(destination.Position.x, destination.Position.z, scale,
                 centerX, centerZ, width, height, out float sx, out float sy);
             screenXs.Add(sx);
             screenYs.Add(sy);
@@ -314,7 +312,7 @@ internal static class ChartPicker
             float north = d.Position.z - here.z;
             // The distance is flat, from x and z only, with height ignored. For example, 300 m
             // east and 400 m north gives "500 m NE".
-            string note = PortalChart.Distance((float)System.Math.Sqrt(east * east + north * north))
+            string note = PortalChart.Distance(Mathf.Sqrt(east * east + north * north))
                 + " " + PortalChart.Compass(east, north);
             // Below each dot: the name, then distance and bearing.
             float offset = hot ? 20f * ui : 14f * ui;
@@ -358,10 +356,10 @@ internal static class ChartPicker
         // The GUI matrix is saved and restored so the rotation does not carry over to later draws.
         Matrix4x4 saved = GUI.matrix;
         Tint(color, color.a);
-        // Atan2 gives radians, and 57.2957795 (180/π) converts them to the degrees that
+        // Atan2 gives radians, and Mathf.Rad2Deg converts them to the degrees that
         // RotateAroundPivot takes. The rect then lies flat along the rotated x axis from the start
         // point, centred on it by half the thickness.
-        GUIUtility.RotateAroundPivot(Mathf.Atan2(to.y - from.y, to.x - from.x) * 57.2957795f, from);
+        GUIUtility.RotateAroundPivot(Mathf.Atan2(to.y - from.y, to.x - from.x) * Mathf.Rad2Deg, from);
         GUI.DrawTexture(new Rect(from.x, from.y - thickness / 2f, length, thickness), pixel);
         GUI.matrix = saved;
     }
@@ -431,19 +429,19 @@ internal static class ChartPicker
         // check lets Dispose force a rebuild.
         if (titleStyle != null && Mathf.Approximately(styledFor, ui)) { return; }
         styledFor = ui;
-        Font ui_font = null;
+        Font uiFont = null;
         // The loop keeps the last loaded font whose name has this prefix and stops early at the
-        // bold one. If none is found, ui_font stays null and the styles keep the default font.
+        // bold one. If none is found, uiFont stays null and the styles keep the default font.
         foreach (Font font in Resources.FindObjectsOfTypeAll<Font>())
         {
             if (font == null || font.name == null || !font.name.StartsWith("AveriaSerifLibre")) { continue; }
-            ui_font = font;
+            uiFont = font;
             if (font.name == "AveriaSerifLibre-Bold") { break; }
         }
         // At ui 1 the sizes are 30, 19 and 15 px; at 0.6 they round to 18, 11 and 9.
-        titleStyle = Style(ui_font, 30f * ui);
-        nameStyle = Style(ui_font, 19f * ui);
-        smallStyle = Style(ui_font, 15f * ui);
+        titleStyle = Style(uiFont, 30f * ui);
+        nameStyle = Style(uiFont, 19f * ui);
+        smallStyle = Style(uiFont, 15f * ui);
     }
 
     // One label style, centred and sized in pixels (so built for
