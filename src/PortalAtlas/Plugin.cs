@@ -316,12 +316,12 @@ namespace PortalAtlas
                 // OnList reads them back in exactly this order.
                 ZPackage package = new ZPackage();
                 package.Write(all.Count);
-                foreach (ZDO planet in all)
+                foreach (ZDO portal in all)
                 {
-                    package.Write(planet.m_uid);
-                    package.Write(planet.GetPosition());
-                    package.Write(planet.GetRotation());
-                    package.Write(planet.GetString(ZDOVars.s_tag, ""));
+                    package.Write(portal.m_uid);
+                    package.Write(portal.GetPosition());
+                    package.Write(portal.GetRotation());
+                    package.Write(portal.GetString(ZDOVars.s_tag, ""));
                 }
 
                 // Answers only the peer that asked.
@@ -379,8 +379,8 @@ namespace PortalAtlas
                 }
 
                 ZNetView own = portal.GetComponent<ZNetView>();
-                ZDO me = own != null ? own.GetZDO() : null;
-                if (me == null)
+                ZDO zdo = own != null ? own.GetZDO() : null;
+                if (zdo == null)
                 {
                     return;
                 }
@@ -399,7 +399,7 @@ namespace PortalAtlas
                     // The portal the player stands in is matched by ZDOID and left out. For
                     // example, a count of 1 that is this portal leaves nothing, and the message
                     // below is shown.
-                    if (destination.Id != me.m_uid)
+                    if (destination.Id != zdo.m_uid)
                     {
                         others.Add(destination);
                     }
@@ -468,9 +468,9 @@ namespace PortalAtlas
                 // A boss counts as active if a boss event is running or, failing that, the
                 // activeBosses global key holds a value above zero.
                 bool boss = RandEventSystem.instance != null && RandEventSystem.instance.GetBossEvent() != null;
-                if (!boss && zones.GetGlobalKey(GlobalKeys.activeBosses, out float floating))
+                if (!boss && zones.GetGlobalKey(GlobalKeys.activeBosses, out float bosses))
                 {
-                    boss = floating > 0f;
+                    boss = bosses > 0f;
                 }
 
                 if (boss)
