@@ -225,12 +225,11 @@ namespace SolreTec.PortalAtlas {
                 var label = name != null && name.label.Length > 0 ? name.label : portal.GetString("tag");
                 if (string.IsNullOrWhiteSpace(label)) label = "Unnamed portal";
                 var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(portal.GetPrefab()) : null;
-                // Here world is the TeleportWorld component, not the world UID field.
-                var world = prefab ? prefab.GetComponent<TeleportWorld>() : null;
+                var teleport = prefab ? prefab.GetComponent<TeleportWorld>() : null;
                 authoritative[key] = new Destination {
                     id = key, name = AtlasWorldData.Clean(label), biome = biome,
                     position = portal.GetPosition(), rotation = portal.GetRotation(),
-                    exit = world ? world.m_exitDistance : 1.5f, allowAll = world && world.m_allowAllItems
+                    exit = teleport ? teleport.m_exitDistance : 1.5f, allowAll = teleport && teleport.m_allowAllItems
                 };
             }
             var invalid = new List<ZDOID>();
@@ -481,10 +480,10 @@ namespace SolreTec.PortalAtlas {
             if (!ZoneSystem.instance) return "The world is not ready yet.";
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPortals)) return "Portals are disabled in this world.";
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBossPortalsNearBase)) {
-                float for_a_time;
+                float timedBlock;
                 if ((RandEventSystem.instance && !string.IsNullOrEmpty(RandEventSystem.instance.GetBossEvent()))
                     || (ZoneSystem.instance.GetGlobalKey(GlobalKeys.TimedBlockPortals,
-                        out for_a_time) && for_a_time > 0))
+                        out timedBlock) && timedBlock > 0))
                     return "Portal travel is blocked while a boss is active.";
             }
             return "";
@@ -499,8 +498,8 @@ namespace SolreTec.PortalAtlas {
                 return "Carry a Portal Atlas or stand beside a portal to travel.";
             if (player.IsDead() || player.IsTeleporting() || player.IsSleeping() || player.InCutscene())
                 return "You cannot travel right now.";
-            var world = WorldTravelBlock();
-            if (world.Length > 0) return world;
+            var blocked = WorldTravelBlock();
+            if (blocked.Length > 0) return blocked;
             if (!player.IsTeleportable(allowAll)) return "An item in your inventory prevents teleporting.";
             return "";
         }
