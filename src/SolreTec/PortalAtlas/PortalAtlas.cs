@@ -92,19 +92,19 @@ namespace SolreTec.PortalAtlas
         internal static Color32[] Build(Color32[] native, int nw, int nh, Color32[] glyph, int gw, int gh, int size)
         {
             // Collect the native gold annulus and sample fill by Euclidean distance from it.
-            List<int> fillIndices = new List<int>();
-            List<Color32> fillPixels = new List<Color32>();
-            bool[] noFill = new bool[native.Length];
+            List<int> annulusIndices = new List<int>();
+            List<Color32> annulusPixels = new List<Color32>();
+            bool[] annulus = new bool[native.Length];
             for (int index = 0; index < native.Length; index++)
             {
                 Color32 p = native[index];
                 // Opaque, bright pixels count as the gold annulus; everything else is fill to be
                 // sampled.
-                noFill[index] = p.a > 220 && (p.r + p.g + p.b) / 3 > 150;
-                if (!noFill[index]) continue;
-                fillIndices.Add(index); fillPixels.Add(p);
+                annulus[index] = p.a > 220 && (p.r + p.g + p.b) / 3 > 150;
+                if (!annulus[index]) continue;
+                annulusIndices.Add(index); annulusPixels.Add(p);
             }
-            if (fillPixels.Count < 16) throw new InvalidOperationException("Native portal fill is unavailable");
+            if (annulusPixels.Count < 16) throw new InvalidOperationException("Native portal fill is unavailable");
             int[] count = new int[17]; float[] alpha = new float[17], red = new float[17], green = new float[17], blue = new float[17];
             Func<int, int, List<int>, int, float> distance = delegate(int x, int y, List<int> points, int width)
             {
@@ -114,10 +114,10 @@ namespace SolreTec.PortalAtlas
             };
             for (int y = 0; y < nh; y++) for (int x = 0; x < nw; x++)
             {
-                int pixel = y * nw + x; if (noFill[pixel]) continue;
+                int pixel = y * nw + x; if (annulus[pixel]) continue;
                 // Rings are half-pixel distance bands, so distance 3.2 falls in ring 6; only rings
                 // 0..16, about 8 px, are kept.
-                int ring = (int)Math.Round(distance(x, y, fillIndices, nw) * 2);
+                int ring = (int)Math.Round(distance(x, y, annulusIndices, nw) * 2);
                 if (ring >= 17) continue;
                 Color32 p = native[pixel]; ++count[ring]; alpha[ring] += p.a; red[ring] += p.r * (float)p.a; green[ring] += p.g * (float)p.a; blue[ring] += p.b * (float)p.a;
             }
@@ -125,23 +125,23 @@ namespace SolreTec.PortalAtlas
             // Colour is alpha-weighted, sum(c * a) / sum(a), and alpha is the plain mean; empty
             // rings stay fully transparent.
             for (int ring = 0; ring < 17; ++ring) if (count[ring] > 0 && alpha[ring] > 0f) fill[ring] = new Color32((byte)(red[ring] / alpha[ring]), (byte)(green[ring] / alpha[ring]), (byte)(blue[ring] / alpha[ring]), (byte)(alpha[ring] / count[ring]));
-            List<int> none = new List<int>(); Color32[] scaled = new Color32[size * size], output = new Color32[size * size];
+            List<int> glyphIndices = new List<int>(); Color32[] scaled = new Color32[size * size], output = new Color32[size * size];
             for (int y = 0; y < size; ++y) for (int x = 0; x < size; ++x)
             {
                 int index = y * size + x; Color32 stencil = glyph[Mathf.Min(gh - 1, (int)((y + 0.5f) * gh / size)) * gw + Mathf.Min(gw - 1, (int)((x + 0.5f) * gw / size))];
-                scaled[index] = stencil; if (stencil.a > 220 && stencil.r > 70) none.Add(index);
+                scaled[index] = stencil; if (stencil.a > 220 && stencil.r > 70) glyphIndices.Add(index);
             }
-            if (none.Count < 3) throw new InvalidOperationException("Pillar silhouette is unavailable");
-            List<int>[] proportionalRows = new List<int>[nh], glyphRows = new List<int>[size];
-            for (int y = 0; y < nh; ++y) proportionalRows[y] = new List<int>();
+            if (glyphIndices.Count < 3) throw new InvalidOperationException("Pillar silhouette is unavailable");
+            List<int>[] annulusRows = new List<int>[nh], glyphRows = new List<int>[size];
+            for (int y = 0; y < nh; ++y) annulusRows[y] = new List<int>();
             for (int y = 0; y < size; ++y) glyphRows[y] = new List<int>();
-            foreach (int index in fillIndices) proportionalRows[index / nw].Add(index);
-            foreach (int index in none) glyphRows[index / size].Add(index);
+            foreach (int index in annulusIndices) annulusRows[index / nw].Add(index);
+            foreach (int index in glyphIndices) glyphRows[index / size].Add(index);
             // Both index lists were built in row-major order, so first and last entries give the
             // top and bottom rows.
-            int proportionalMinimum = fillIndices[0] / nw, proportionalMaximum = fillIndices[fillIndices.Count - 1] / nw;
-            int glyphMinimum = none[0] / size, glyphMaximum = none[none.Count - 1] / size;
-            HashSet<int> silhouette = new HashSet<int>(none);
+            int annulusMinimum = annulusIndices[0] / nw, annulusMaximum = annulusIndices[annulusIndices.Count - 1] / nw;
+            int glyphMinimum = glyphIndices[0] / size, glyphMaximum = glyphIndices[glyphIndices.Count - 1] / size;
+            HashSet<int> silhouette = new HashSet<int>(glyphIndices);
             // Sample the native annulus row at the same proportional Y as the glyph row and stretch it across that row.
             for (int y = 0; y < size; ++y) for (int x = 0; x < size; ++x)
             {
@@ -150,31 +150,31 @@ namespace SolreTec.PortalAtlas
                 {
                     // Maps glyph rows linearly onto annulus rows. Example: glyph rows 10..50,
                     // annulus rows 4..28, y = 30 gives 4 + 20 * 24 / 40 = 16.
-                    int row = proportionalMinimum + (y - glyphMinimum) * (proportionalMaximum - proportionalMinimum) / Math.Max(1, glyphMaximum - glyphMinimum);
+                    int row = annulusMinimum + (y - glyphMinimum) * (annulusMaximum - annulusMinimum) / Math.Max(1, glyphMaximum - glyphMinimum);
                     // If that row has no annulus pixels, search outward, clamped to the annulus
                     // range, checking below before above.
-                    if (proportionalRows[row].Count == 0)
+                    if (annulusRows[row].Count == 0)
                     {
                         int start = row;
                         for (int step = 1; step < nh; ++step)
                         {
-                            int below = Math.Max(proportionalMinimum, start - step), above = Math.Min(proportionalMaximum, start + step);
-                            if (proportionalRows[below].Count > 0) { row = below; break; }
-                            if (proportionalRows[above].Count > 0) { row = above; break; }
+                            int below = Math.Max(annulusMinimum, start - step), above = Math.Min(annulusMaximum, start + step);
+                            if (annulusRows[below].Count > 0) { row = below; break; }
+                            if (annulusRows[above].Count > 0) { row = above; break; }
                         }
                     }
-                    List<int> source = proportionalRows[row], target = glyphRows[y];
+                    List<int> source = annulusRows[row], target = glyphRows[y];
                     // Spreads this pixel's position within its glyph row across the source row;
                     // target[0] is the leftmost pixel because rows were filled in ascending index
                     // order.
                     int offset = (x - target[0] % size) * (source.Count - 1) / Math.Max(1, target.Count - 1);
-                    Color32 app = native[source[Math.Max(0, Math.Min(source.Count - 1, offset))]];
+                    Color32 sampled = native[source[Math.Max(0, Math.Min(source.Count - 1, offset))]];
                     // Shade follows the glyph's red channel: r 184 or more gives full colour, r 92
                     // gives 0.7.
                     float factor = Math.Min(1f, 0.4f + 0.6f * scaled[index].r / 184f);
-                    output[index] = new Color32((byte)(app.r * factor), (byte)(app.g * factor), (byte)(app.b * factor), 255);
+                    output[index] = new Color32((byte)(sampled.r * factor), (byte)(sampled.g * factor), (byte)(sampled.b * factor), 255);
                 }
-                else { int ring = (int)Math.Round(distance(x, y, none, size) * 2); if (ring < 17) output[index] = fill[ring]; }
+                else { int ring = (int)Math.Round(distance(x, y, glyphIndices, size) * 2); if (ring < 17) output[index] = fill[ring]; }
             }
             return output;
         }
