@@ -219,10 +219,9 @@ namespace PortalAtlas
         // before the body ever moves with it.
         private void FixedUpdate()
         {
-            Player player = Player.m_localPlayer;
             if (Held)
             {
-                Halt(player);
+                Halt(Player.m_localPlayer);
             }
         }
 
